@@ -15,6 +15,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
+using ConnectionState = Microsoft.AspNet.SignalR.Client.ConnectionState;
 
 namespace WindowsServiceClient
 {
