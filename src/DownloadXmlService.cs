@@ -87,6 +87,7 @@ namespace WindowsServiceClient
                     {
                         _msgResultadoFinal = _TestCanDownload.Item2;
                         _recebeuTodosXMLs = true;
+                        _recebeuXml = false;
                     }
                 }
                 while (_recebeuXml);   //Ler Todos Os XMLs Pendentes
