@@ -202,6 +202,13 @@ namespace WindowsServiceClient
                 sucesso = false;
                 msgRetorno = "Endpoint configurada no Synch diferente do Xml Recebido.";
 
+                try
+                {
+                    await Instance.Server.SendClientResponse(Identificador, new Tuple<bool, string>(sucesso, msgRetorno));
+                }
+                catch (Exception)
+                {
+                }
             }
             else
             {
