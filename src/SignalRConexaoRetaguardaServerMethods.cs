@@ -20,7 +20,7 @@ namespace WindowsServiceClient
 
         public void Teste()
         {
-            hubProxy.Invoke("Echo", null);
+            hubProxy.Invoke("Echo");
         }
 
         public async Task<Tuple<bool, string>> UtilizarToken(int Endpoint, Guid Token, Guid IdentificadorEndpoint)
