@@ -244,6 +244,7 @@ static class Program
             case "synchserverhub.sendclientresponse":
                 Log($"SendClientResponse(identificador={a[0]}, response={a[1].ToString(Formatting.None)})");
                 return true;
+            case "synchserverhub.gravaridentificacaoendpoint":
             case "registrationhub.gravaridentificacaoendpoint":
                 Log($"GravarIdentificacaoEndpoint(endpoint={a[0]}, token={a[1]}, identificadorEndpoint={a[2]})");
                 return Ok;

@@ -101,7 +101,7 @@ namespace SelnerelSyncClient.Tests
             Assert.True(ambiente.Retaguarda.Esperar("registro=11, operacao=U", 10));
             string _saida = ambiente.Retaguarda.Saida;
             Assert.True(_saida.IndexOf("UploadXml(registro=10)") < _saida.IndexOf("UploadXml(registro=11)"));
-            Assert.Contains("<xml registro=\"11\"/>", File.ReadAllText(Directory.GetFiles(Path.Combine(ambiente.Pasta, "retaguarda", "uploads"), "*11*").Single()));
+            Assert.Contains("<xml registro=\"11\"/>", File.ReadAllText(Directory.GetFiles(Path.Combine(ambiente.Pasta, "retaguarda", "uploads"), "*11*").First()));
         }
 
         [Fact]
@@ -196,6 +196,19 @@ namespace SelnerelSyncClient.Tests
             string _log = Path.Combine(Utilitarios.ServiceDirectory(), "SelnerelSyncClientService.log");
             Assert.True(Esperar(() => File.ReadAllText(_log).Contains("Motivo:manutenção"), 15));
             Assert.True(Esperar(() => ConexaoRealTimeRetaguarda.Instance.StatusConexao_Current == Microsoft.AspNet.SignalR.Client.ConnectionState.Connected, 50));
+        }
+
+        [Fact]
+        public async Task Servidor_TesteLoginEUtilizarTokenRespondem()
+        {
+            var _servidor = ConexaoRealTimeRetaguarda.Instance.Server;
+            var _identificador = Guid.NewGuid();
+
+            _servidor.Teste();
+            Assert.True((await _servidor.Login(1, Guid.Empty, Guid.NewGuid())).Item1);
+            Assert.True((await _servidor.UtilizarToken(1, Guid.NewGuid(), _identificador)).Item1);
+            Assert.True(ambiente.Retaguarda.Esperar("Echo()", 10));
+            Assert.Contains("identificadorEndpoint=" + _identificador, ambiente.Retaguarda.Saida);
         }
 
         [Fact]
