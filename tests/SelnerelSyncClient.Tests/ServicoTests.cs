@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using Nini.Config;
 using System;
 using System.Data.SqlTypes;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -53,6 +54,28 @@ namespace SelnerelSyncClient.Tests
             Assert.True(File.Exists("/tmp/CoreFxPipe_SelnerelSyncWCFServiceEndpointIPC"));
             Assert.Equal(RetaguardaConnection_State.Conectado, new ServiceIPC_Implementation().GetRetaguardaConnection_CurrentState());
             Assert.Contains("Endpoint=1 ServerToken=" + Guid.Empty + " LocalToken=" + _tokenLocal, ambiente.Retaguarda.Saida);
+        }
+
+        static int ExecutarMono(string Argumentos, string PastaEventos)
+        {
+            var _info = new ProcessStartInfo("mono", Argumentos) { UseShellExecute = false, WorkingDirectory = Utilitarios.ServiceDirectory() };
+            _info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + PastaEventos;
+            var _processo = Process.Start(_info);
+            _processo.WaitForExit();
+            return _processo.ExitCode;
+        }
+
+        [Fact]
+        public void Instalacao_InstallEInstallutilExecutamOsGanchos()
+        {
+            string _eventos = Path.Combine(ambiente.Pasta, "eventlog");
+            Assert.Equal(0, ExecutarMono("SelnerelSyncClient.exe install", _eventos));
+            Assert.True(Directory.Exists(Path.Combine(_eventos, "Selnerel")));
+
+            using (var _chave = Registry.LocalMachine.OpenSubKey(@"Software\Selnerel\Synchronization Client\Identity", true))
+                _chave.DeleteValue("ServerToken");
+            Assert.Equal(0, ExecutarMono("/usr/lib/mono/4.5/installutil.exe SelnerelSyncClient.exe", _eventos));
+            Assert.Contains("name=\"ServerToken\"", File.ReadAllText("/etc/mono/registry/LocalMachine/software/selnerel/synchronization client/identity/values.xml"));
         }
 
         [Fact]
