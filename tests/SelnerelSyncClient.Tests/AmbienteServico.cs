@@ -24,6 +24,7 @@ namespace SelnerelSyncClient.Tests
         public readonly Processo Sql, Retaguarda;
         public readonly HostControlTeste Host = new HostControlTeste();
         public readonly bool Iniciou;
+        readonly ConnectedService servico = new ConnectedService();
 
         public AmbienteServico()
         {
@@ -39,7 +40,7 @@ namespace SelnerelSyncClient.Tests
             using (var _chave = Registry.LocalMachine.OpenSubKey(@"Software\Selnerel\Synchronization Client\Identity", true))
                 _chave.SetValue("Endpoint", 1);
 
-            Iniciou = new ConnectedService().Start(Host);
+            Iniciou = servico.Start(Host);
             Esperar(() => ConexaoRealTimeRetaguarda.Instance.StatusConexao_Current == Microsoft.AspNet.SignalR.Client.ConnectionState.Connected, 30);
         }
 
@@ -71,6 +72,7 @@ namespace SelnerelSyncClient.Tests
 
         public void Dispose()
         {
+            servico.Stop(Host);
             Sql.Dispose();
             Retaguarda.Dispose();
         }
