@@ -36,6 +36,7 @@ namespace SelnerelSyncClient.Tests
                 "<Nini><Section Name='EndpointSQLServer'><Key Name='Server' Value='127.0.0.1,14330' /><Key Name='WindowsAuthentication' Value='False' />" +
                 "<Key Name='Password' Value='x' /></Section><Section Name='ServidorRetaguarda'><Key Name='UrlServidor' Value='" + UrlRetaguarda + "' /></Section></Nini>");
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelnerelSyncClientService.log"));
+            File.Delete("/tmp/CoreFxPipe_SelnerelSyncWCFServiceEndpointIPC");
             Program.GerarGuidToken();
             using (var _chave = Registry.LocalMachine.OpenSubKey(@"Software\Selnerel\Synchronization Client\Identity", true))
                 _chave.SetValue("Endpoint", 1);

@@ -181,7 +181,7 @@ namespace SelnerelSyncClient.Tests
             Assert.Equal("O'Brien", Consultar("SELECT NOME FROM PRODUTO WHERE CODIGO = 61"));
 
             Executar("UPDATE PRODUTO SET OBS = 'dup' WHERE CODIGO IN (60, 61)");
-            var _duasLinhas = XmlProduto(Linha("Inserir", 62, "C")) .Replace("</Replicacao>", "<Linha Operacao='Alterar'><Campo Nome='OBS' Chave='S'>dup</Campo><Campo Nome='NOME'>X</Campo></Linha></Replicacao>");
+            var _duasLinhas = XmlProduto(Linha("Inserir", 62, "C")).Replace("</Replicacao>", "<Linha Operacao='Alterar'><Campo Nome='OBS' Chave='S'>dup</Campo><Campo Nome='NOME'>X</Campo></Linha></Replicacao>");
 
             Assert.Throws<InvalidOperationException>(() => Utilitarios.XmlToSQL(new SqlXml(new XmlTextReader(_duasLinhas, XmlNodeType.Document, null)), StringConexao, false, true));
             Assert.Equal(0, (int)Consultar("SELECT COUNT(*) FROM PRODUTO WHERE CODIGO = 62 OR NOME = 'X'"));
