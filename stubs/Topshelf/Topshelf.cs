@@ -121,11 +121,9 @@ namespace Topshelf
 
             if (_host.Reiniciar)
             {
-                string _processo = Process.GetCurrentProcess().MainModule.FileName;
-                string _linha = string.Join(" ", Environment.GetCommandLineArgs().Select(a => "\"" + a + "\""));
-                if (Type.GetType("Mono.Runtime") == null)
-                    _linha = string.Join(" ", _argumentos.Select(a => "\"" + a + "\""));
-                Process.Start(new ProcessStartInfo(_processo, _linha) { UseShellExecute = false });
+                // Sob o Mono o processo é o próprio mono, que recebe o caminho do executável antes dos argumentos.
+                string[] _linha = Type.GetType("Mono.Runtime") == null ? _argumentos : Environment.GetCommandLineArgs();
+                Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, string.Join(" ", _linha.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
             }
             return 0;
         }
