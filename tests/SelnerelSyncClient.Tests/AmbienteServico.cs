@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using Topshelf;
@@ -74,6 +75,9 @@ namespace SelnerelSyncClient.Tests
         public void Dispose()
         {
             servico.Stop(Host);
+            // No Mono, fechar o ServiceHost não encerra a espera por conexão no pipe do IPC; conectar a libera antes de o AppDomain ser descarregado.
+            using (var _pipe = new NamedPipeClientStream(".", "SelnerelSyncWCFServiceEndpointIPC"))
+                _pipe.Connect(5000);
             Sql.Dispose();
             Retaguarda.Dispose();
         }
@@ -126,6 +130,7 @@ namespace SelnerelSyncClient.Tests
         public void Dispose()
         {
             processo.Kill();
+            processo.WaitForExit();
         }
     }
 }
