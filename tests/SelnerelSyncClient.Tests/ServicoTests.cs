@@ -53,7 +53,7 @@ namespace SelnerelSyncClient.Tests
             Assert.Contains("Versão:", File.ReadAllText(Path.Combine(Utilitarios.ServiceDirectory(), "SelnerelSyncClientService.log")));
             Assert.True(File.Exists("/tmp/CoreFxPipe_SelnerelSyncWCFServiceEndpointIPC"));
             Assert.Equal(RetaguardaConnection_State.Conectado, new ServiceIPC_Implementation().GetRetaguardaConnection_CurrentState());
-            Assert.Contains("Endpoint=1 ServerToken=" + Guid.Empty + " LocalToken=" + _tokenLocal, ambiente.Retaguarda.Saida);
+            Assert.True(ambiente.Retaguarda.Esperar("Endpoint=1 ServerToken=" + Guid.Empty + " LocalToken=" + _tokenLocal, 10));
         }
 
         static int ExecutarMono(string Argumentos, string PastaEventos)
@@ -231,7 +231,7 @@ namespace SelnerelSyncClient.Tests
             Assert.True((await _servidor.Login(1, Guid.Empty, Guid.NewGuid())).Item1);
             Assert.True((await _servidor.UtilizarToken(1, Guid.NewGuid(), _identificador)).Item1);
             Assert.True(ambiente.Retaguarda.Esperar("Echo()", 10));
-            Assert.Contains("identificadorEndpoint=" + _identificador, ambiente.Retaguarda.Saida);
+            Assert.True(ambiente.Retaguarda.Esperar("identificadorEndpoint=" + _identificador, 10));
         }
 
         [Fact]
@@ -248,7 +248,7 @@ namespace SelnerelSyncClient.Tests
 
             var _identificador = Guid.NewGuid();
             Assert.True(_ipc.UtilizarToken(1, Guid.NewGuid(), _identificador).Item1);
-            Assert.Contains("identificadorEndpoint=" + _identificador, ambiente.Retaguarda.Saida);
+            Assert.True(ambiente.Retaguarda.Esperar("identificadorEndpoint=" + _identificador, 10));
 
             _ipc.StopWindowsService();
             _ipc.RestartWindowsService();
