@@ -221,8 +221,15 @@ static class Program
                     if (f == null) { Log("DownloadXml() -> none"); return new { Item1 = true, Item2 = false, Item3 = 0L, Item4 = "" }; }
                     var n = Path.GetFileName(f);
                     if (!Reg.TryGetValue(n, out var r)) Reg[n] = r = ++nextReg;
+                    string xml;
+                    try { xml = File.ReadAllText(f); }
+                    catch (IOException e)
+                    {
+                        Log($"DownloadXml() -> {n} unreadable: {e.Message}");
+                        return new { Item1 = false, Item2 = false, Item3 = 0L, Item4 = e.Message };
+                    }
                     Log($"DownloadXml() -> {n} registro={r}");
-                    return new { Item1 = true, Item2 = true, Item3 = r, Item4 = File.ReadAllText(f) };
+                    return new { Item1 = true, Item2 = true, Item3 = r, Item4 = xml };
                 }
             case "synchserverhub.downloadxml_markasread":
                 lock (Reg)
