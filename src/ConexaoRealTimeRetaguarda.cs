@@ -206,8 +206,9 @@ namespace WindowsServiceClient
                 {
                     await Instance.Server.SendClientResponse(Identificador, new Tuple<bool, string>(sucesso, msgRetorno));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LogHelper.Log(LogHelper.LogTarget.File, "Não foi possível notificar o servidor sobre o Recebimento do XML." + Environment.NewLine + ex.Message, LogHelper.LogType.Erro);
                 }
             }
             else
@@ -225,12 +226,13 @@ namespace WindowsServiceClient
                             _retornoConfirmacaoRecebimentoXML = await Instance.Server.SendClientResponse(Identificador, new Tuple<bool, string>(sucesso, msgRetorno));
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            LogHelper.Log(LogHelper.LogTarget.File, "Não foi possível notificar o servidor sobre o Recebimento do XML." + Environment.NewLine + ex.Message, LogHelper.LogType.Erro);
                         }
                         finally
                         {
-                            if (_retornoConfirmacaoRecebimentoXML)
+                            if (sucesso && _retornoConfirmacaoRecebimentoXML)
                             {
                                 dbEndpoint.SaveChanges();
                                 dbContextTransaction.Commit();

@@ -206,9 +206,16 @@ namespace SelnerelSyncClient.Tests
             ambiente.Retaguarda.Enviar("ReceiveOneXmlFromServer 2 " + _arquivo + " 30");
             Assert.True(ambiente.Retaguarda.Esperar("Endpoint configurada no Synch diferente do Xml Recebido.", 15));
 
+            // Um comando que falha desfaz os anteriores do mesmo XML, mesmo com a resposta de falha confirmada pelo servidor.
+            string _falha = Path.Combine(ambiente.Pasta, "falha.xml");
+            File.WriteAllText(_falha, XmlProduto(Linha("Inserir", 41, "Primeira")).Replace("</Replicacao>", "<Linha Operacao='Inserir'><Campo Nome='CODIGO' Chave='S'>42</Campo><Campo Nome='NAOEXISTE'>x</Campo></Linha></Replicacao>"));
+            ambiente.Retaguarda.Enviar("ReceiveOneXmlFromServer 1 " + _falha + " 30");
+            Assert.True(ambiente.Retaguarda.Esperar("\"Item1\":false,\"Item2\":\"Tabela:PRODUTO", 15));
+
             ambiente.Retaguarda.Enviar("ReceiveOneXmlFromServer 1 " + _arquivo + " 30");
             Assert.True(ambiente.Retaguarda.Esperar("Xml Processado com Sucesso.", 15));
             Assert.True(Esperar(() => "Recebido".Equals(Consultar("SELECT NOME FROM PRODUTO WHERE CODIGO = 40")), 10));
+            Assert.Equal(0, (int)Consultar("SELECT COUNT(*) FROM PRODUTO WHERE CODIGO = 41"));
         }
 
         [Fact]
