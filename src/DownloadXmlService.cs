@@ -92,8 +92,7 @@ namespace WindowsServiceClient
                 }
                 while (_recebeuXml);   //Ler Todos Os XMLs Pendentes
 
-                //Sai do Ciclo e Confirma que Todos Os XMLs Foram Lidos
-                _recebeuTodosXMLs = true;
+                //Sai do Ciclo; Todos Os XMLs Foram Lidos se Nenhum Download Falhou
             }
             catch (Exception e)
             {

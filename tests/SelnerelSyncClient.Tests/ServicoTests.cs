@@ -172,6 +172,20 @@ namespace SelnerelSyncClient.Tests
             {
                 File.Delete(Path.Combine(_downloads, "b1.xml"));
             }
+
+            // O servidor responde falha ao DownloadXml quando não consegue ler o XML.
+            string _ilegivel = Path.Combine(_downloads, "c1.xml");
+            Process.Start("ln", "-s \"" + Path.Combine(ambiente.Pasta, "naoexiste") + "\" \"" + _ilegivel + "\"").WaitForExit();
+            try
+            {
+                await DownloadXmlService.Instance.Run();
+
+                Assert.True(ambiente.Retaguarda.Esperar("sucesso=False, erro=Could not find file", 10));
+            }
+            finally
+            {
+                File.Delete(_ilegivel);
+            }
         }
 
         [Fact]
