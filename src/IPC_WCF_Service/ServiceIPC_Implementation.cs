@@ -55,7 +55,16 @@ namespace WindowsServiceClient.IPC_WCF_Service
             string _Mensagem = "";
             var _CloudSelnerelAssemblyInfo = new AssemblyInfoHelper(Assembly.GetEntryAssembly());
             bool _retorno = false;
-            using (var hubConnection = new Microsoft.AspNet.SignalR.Client.HubConnection(new Uri(Url).ToString()))
+            Uri _uri;
+            try
+            {
+                _uri = new Uri(Url);
+            }
+            catch (Exception ex)
+            {
+                return new Tuple<bool, string>(false, ex.Message);
+            }
+            using (var hubConnection = new Microsoft.AspNet.SignalR.Client.HubConnection(_uri.ToString()))
             {
                 var HubProxyRegistry = hubConnection.CreateHubProxy("SynchServerHub");
 

@@ -262,6 +262,7 @@ namespace SelnerelSyncClient.Tests
 
             Assert.True(_ipc.TestUrl(UrlRetaguarda).Item1);
             Assert.False(_ipc.TestUrl("http://localhost:18099").Item1);
+            Assert.Equal("Invalid URI: The URI is empty.", _ipc.TestUrl("").Item2);
             Assert.True(_ipc.TestDataBaseConnection("127.0.0.1,14330", false, "sa", "x", "Endpoint").Item1);
             var _falha = _ipc.TestDataBaseConnection("127.0.0.1,14330", false, "sa", "x", "NaoExiste");
             Assert.False(_falha.Item1);
