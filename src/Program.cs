@@ -66,9 +66,11 @@ namespace WindowsServiceClient
                     XmlConfigHelperClientEndpoint.SetConfigFileDefaultValues();
 
                     //Inicia o Serviço após a instalação.
-                    ServiceController _ThisService = new ServiceController(Program.ServiceName);
-                    if (_ThisService.Instalado(Program.ServiceName))
-                        _ThisService.Start();
+                    using (ServiceController _ThisService = new ServiceController(Program.ServiceName))
+                    {
+                        if (_ThisService.Instalado(Program.ServiceName))
+                            _ThisService.Start();
+                    }
                 });
                 #endregion
 

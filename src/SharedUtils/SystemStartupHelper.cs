@@ -30,8 +30,8 @@ namespace SharedUtils
             if (RegisterKey != null && RegisterKey.GetValueNames().Where(k => k == AppName).Count() == 0)
             {
                 RegisterKey.SetValue(AppName, '\"' + Path + '\"');
-                RegisterKey.Close();
             }
+            RegisterKey?.Close();
         }
 
         public static void RemoveStartup(string AppName, TipoInicializacao tipoInicializacao = TipoInicializacao.CurrentUser)
@@ -51,8 +51,8 @@ namespace SharedUtils
             if (RegisterKey != null && RegisterKey.GetValueNames().Where(k => k == AppName).Count() > 0)
             {
                 RegisterKey.DeleteValue(AppName);
-                RegisterKey.Close();
             }
+            RegisterKey?.Close();
               
 
         }

@@ -19,6 +19,7 @@ namespace WindowsServiceClient.Util
 
                 var httpRes = httpReq.GetResponse() as HttpWebResponse;
                 var statusCode = (int)httpRes.StatusCode;
+                httpRes.Close();
 
                 if (statusCode >= 100 && statusCode < 400) //Good requests
                 {
