@@ -89,9 +89,9 @@ namespace WindowsServiceClient
 
             HubProxySignalR = _hubConnSignalR.CreateHubProxy(HubName);
 
-            foreach (var RequestHeadder in GetConnectionHeaders())
+            foreach (var RequestHeader in GetConnectionHeaders())
             {
-                _hubConnSignalR.Headers.Add(new KeyValuePair<string, string>(RequestHeadder.Key, RequestHeadder.Value));
+                _hubConnSignalR.Headers.Add(new KeyValuePair<string, string>(RequestHeader.Key, RequestHeader.Value));
             }
 
             _hubConnSignalR.Closed += _hubConnCloudSelnerel_Closed;

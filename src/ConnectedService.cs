@@ -62,7 +62,7 @@ namespace WindowsServiceClient
             LogHelper.Log(LogHelper.LogTarget.File, "Versão:" + assemblyHelper.Version + ql +
                                                           "Elevated:" + ElevatedPermissionsHelper.IsAdmin.ToString(), LogHelper.LogType.Aviso);
 
-            InitiWork();
+            InitWork();
 
             return true;
         }
@@ -79,7 +79,7 @@ namespace WindowsServiceClient
             return true;
         }
 
-        private async void InitiWork()
+        private async void InitWork()
         {
 
             await AutoUpdateWindowsService.Instance.InitializeAsync(serviceName,
@@ -87,7 +87,7 @@ namespace WindowsServiceClient
                                                                                           "YOUR_APP_INFO_ID",
                                                                                           this.ParadaParaAtualizacaoSolicitada);
 
-            Task _taskInicializaIPC = WindowsServiceClientHostIPC.Instance.IniciarCominicacaoAsync("SelnerelSyncWCFServiceEndpointIPC");
+            Task _taskInicializaIPC = WindowsServiceClientHostIPC.Instance.IniciarComunicacaoAsync("SelnerelSyncWCFServiceEndpointIPC");
 
             Task TskInitializeConexaoRealTimeRetaguarda = ConexaoRealTimeRetaguarda.Instance.InitializeAsync(serviceConfig.Configs["ServidorRetaguarda"].GetString("UrlServidor"),
                                                                                                                                                                      "SynchServerHub",

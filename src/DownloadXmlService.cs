@@ -113,7 +113,7 @@ namespace WindowsServiceClient
                 {
                     try
                     {
-                        await ConexaoRealTimeRetaguarda.Instance.Server.UpdateEndpointsStatusReplicacoes(_recebeuTodosXMLs, _msgResultadoFinal, _registro, "D");
+                        await ConexaoRealTimeRetaguarda.Instance.Server.UpdateEndpointStatusReplicacoes(_recebeuTodosXMLs, _msgResultadoFinal, _registro, "D");
                     }
                     catch (Exception _Ignorar)
                     {

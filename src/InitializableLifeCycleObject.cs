@@ -22,10 +22,10 @@ namespace WindowsServiceClient
 
         protected virtual void Terminate()
         {
-            ValidateInicializedOperation();
+            ValidateInitializedOperation();
             this.Terminated = true;
         }
-        void ValidateInicializedOperation()
+        void ValidateInitializedOperation()
         {
             if (!CanCallInitializedOperation)
             {

@@ -46,7 +46,7 @@ namespace WindowsServiceClient
             return await hubProxy.Invoke<Tuple<bool, string>>("UploadXml", Registro, XML);
         }
 
-        public async Task<Tuple<bool, string>> UpdateEndpointsStatusReplicacoes(bool Sucesso, string Erro, long Registro, string Operacao)
+        public async Task<Tuple<bool, string>> UpdateEndpointStatusReplicacoes(bool Sucesso, string Erro, long Registro, string Operacao)
         {
             return await hubProxy.Invoke<Tuple<bool, string>>("UpdateEndpointStatusReplicacoes", Sucesso, Erro, Registro, Operacao);
         }

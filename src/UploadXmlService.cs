@@ -124,7 +124,7 @@ namespace WindowsServiceClient
                 {
                     try
                     {
-                        await ConexaoRealTimeRetaguarda.Instance.Server.UpdateEndpointsStatusReplicacoes(_enviouTodosOsXmls, _msgResultadoFinal, _registro, "U");
+                        await ConexaoRealTimeRetaguarda.Instance.Server.UpdateEndpointStatusReplicacoes(_enviouTodosOsXmls, _msgResultadoFinal, _registro, "U");
                     }
                     catch (Exception _Ignorar)
                     {

@@ -47,7 +47,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
 
         public Tuple<bool, string> TestDataBaseConnection(string InstanceName, bool WindowsAuthentication, string User, string Password, string Catalog)
         {
-            return SharedWindowsServicesUtilities.Utilitarios.TeataConexaoSQLServer(InstanceName, WindowsAuthentication, User, Password, Catalog);
+            return SharedWindowsServicesUtilities.Utilitarios.TestaConexaoSQLServer(InstanceName, WindowsAuthentication, User, Password, Catalog);
         }
 
         public Tuple<bool, string> TestUrl(string Url)

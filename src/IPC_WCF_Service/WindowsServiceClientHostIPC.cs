@@ -37,7 +37,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
 
         #region Métodos Públicos
 
-        public async Task IniciarCominicacaoAsync(string NomeNamedPipe)
+        public async Task IniciarComunicacaoAsync(string NomeNamedPipe)
         {
             await base.InitializeAsync(new WindowsServiceClient.IPC_WCF_Service.ServiceIPC_Implementation(), NomeNamedPipe);
         }

@@ -31,7 +31,7 @@ namespace SharedWindowsServicesUtilities
                                  _secao.GetString("User"), _secao.GetString("Password"), _secao.GetString("Database"));
         }
 
-        public static Tuple<bool, string> TeataConexaoSQLServer(string Instancia, bool WindowsAuthentication, string Usuario, string Senha, string Catalogo)
+        public static Tuple<bool, string> TestaConexaoSQLServer(string Instancia, bool WindowsAuthentication, string Usuario, string Senha, string Catalogo)
         {
             try
             {
