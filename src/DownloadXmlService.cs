@@ -115,9 +115,9 @@ namespace WindowsServiceClient
                     {
                         await ConexaoRealTimeRetaguarda.Instance.Server.UpdateEndpointStatusReplicacoes(_recebeuTodosXMLs, _msgResultadoFinal, _registro, "D");
                     }
-                    catch (Exception _Ignorar)
+                    catch (Exception ex)
                     {
-                        LogHelper.Log(LogHelper.LogTarget.EventLog, "Erro ao Atualizar Status Replicação do Servidor Retaguarda." + Environment.NewLine + _Ignorar.Message, LogHelper.LogType.Error);
+                        LogHelper.Log(LogHelper.LogTarget.EventLog, "Erro ao Atualizar Status Replicação do Servidor Retaguarda." + Environment.NewLine + ex.Message, LogHelper.LogType.Error);
                     }
                 }
                 #endregion

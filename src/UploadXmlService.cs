@@ -105,10 +105,10 @@ namespace WindowsServiceClient
 
                 }
             }
-            catch (Exception _Ignorar)
+            catch (Exception e)
             {
                 _enviouTodosOsXmls = false;
-                _msgResultadoFinal = _Ignorar.Message;
+                _msgResultadoFinal = e.Message;
             }
             finally
             {
@@ -126,9 +126,9 @@ namespace WindowsServiceClient
                     {
                         await ConexaoRealTimeRetaguarda.Instance.Server.UpdateEndpointStatusReplicacoes(_enviouTodosOsXmls, _msgResultadoFinal, _registro, "U");
                     }
-                    catch (Exception _Ignorar)
+                    catch (Exception ex)
                     {
-                        LogHelper.Log(LogHelper.LogTarget.EventLog, "Erro ao Atualizar Status Replicação do Servidor Retaguarda." + Environment.NewLine + _Ignorar.Message, LogHelper.LogType.Error);
+                        LogHelper.Log(LogHelper.LogTarget.EventLog, "Erro ao Atualizar Status Replicação do Servidor Retaguarda." + Environment.NewLine + ex.Message, LogHelper.LogType.Error);
                     }
                 }
                 #endregion
