@@ -85,7 +85,7 @@ namespace WindowsServiceClient
          
             this.urlRetaguarda = UrlRetaguarda;
 
-            _hubConnSignalR = new HubConnection(urlRetaguarda.ToString());
+            _hubConnSignalR = new HubConnection(urlRetaguarda);
 
             HubProxySignalR = _hubConnSignalR.CreateHubProxy(HubName);
 
@@ -155,7 +155,7 @@ namespace WindowsServiceClient
                                                                 + _ql + task.Exception.GetBaseException().Message
                                                                 + _ql + task.Exception.GetBaseException().InnerException, LogHelper.LogType.Erro);
 
-                    _timerReconnectRetaguarda.Interval = (1000) * segundosDescansoEntreReconexao;
+                    _timerReconnectRetaguarda.Interval = 1000 * segundosDescansoEntreReconexao;
 
                     _timerReconnectRetaguarda.Start();
 

@@ -88,16 +88,16 @@ namespace WindowsServiceClient
 
                         if (xmlPendente.Endpoint != Endpoint)
                         {
-                            _msgResultadoFinal = "Xml Pendente gerado com valor do campo \'Endpoint\' na Tabela SOLDEVEL_UPLOAD diferente do Configurado como Endpoint no Cliente de Sincronização";
+                            _msgResultadoFinal = "Xml Pendente gerado com valor do campo 'Endpoint' na Tabela SOLDEVEL_UPLOAD diferente do Configurado como Endpoint no Cliente de Sincronização";
                             _sucessoEnvioXml = false;
                             return;
                         }
 
                         using (var tran = DBEndpoint.Database.BeginTransaction())
                         {
-                            DBEndpoint.USP_UPD_SOLDEVEL_UPLOAD(Convert.ToDecimal(xmlPendente.Registro));
+                            DBEndpoint.USP_UPD_SOLDEVEL_UPLOAD(xmlPendente.Registro);
 
-                            Tuple<bool, string> retConfirmacaoEnvioXml = await Instance.Server.UploadXml(Convert.ToInt64(_registro), Xml);
+                            Tuple<bool, string> retConfirmacaoEnvioXml = await Instance.Server.UploadXml(_registro, Xml);
 
                             if (retConfirmacaoEnvioXml.Item1)
                             {
@@ -269,7 +269,7 @@ namespace WindowsServiceClient
                     SqlParameter ROWCOUNT = new SqlParameter("@ROWCOUNT", SqlDbType.Int);
                     ROWCOUNT.Direction = ParameterDirection.Output;
 
-                    var rowaffecteds = dbEndpoint.Database.ExecuteSqlCommand(comandoTSQL, ROWCOUNT);
+                    dbEndpoint.Database.ExecuteSqlCommand(comandoTSQL, ROWCOUNT);
 
                     if (Convert.ToInt32(ROWCOUNT.Value) > 1)
                     {

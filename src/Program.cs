@@ -118,7 +118,7 @@ namespace WindowsServiceClient
 
             #region Endpoint
             if (_Key.GetValueNames().Where(s => s == "Endpoint").Count() == 0)
-                _Key.SetValue("Endpoint", (int)0);
+                _Key.SetValue("Endpoint", 0);
             #endregion
 
             _Key.Close();

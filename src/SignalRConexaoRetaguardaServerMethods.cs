@@ -74,9 +74,7 @@ namespace WindowsServiceClient
 
         public async Task<bool> SendClientResponse(Guid Identificador, object Response)
         {
-            bool _retorno = false;
-            _retorno = await hubProxy.Invoke<bool>("SendClientResponse", Identificador, Response);
-            return _retorno;
+            return await hubProxy.Invoke<bool>("SendClientResponse", Identificador, Response);
         }
         #endregion
 

@@ -85,8 +85,8 @@ namespace WindowsServiceClient
 
                         using (var tran = DBEndpoint.Database.BeginTransaction())
                         {
-                            DBEndpoint.USP_UPD_SOLDEVEL_UPLOAD(Convert.ToDecimal(_xmlPendente.Registro));
-                            Tuple<bool, string> _resultado = await ConexaoRealTimeRetaguarda.Instance.Server.UploadXml(Convert.ToInt64(_registro), _uploadXML);
+                            DBEndpoint.USP_UPD_SOLDEVEL_UPLOAD(_xmlPendente.Registro);
+                            Tuple<bool, string> _resultado = await ConexaoRealTimeRetaguarda.Instance.Server.UploadXml(_registro, _uploadXML);
                             if (_resultado.Item1)
                             {
                                 DBEndpoint.SaveChanges();

@@ -26,8 +26,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
         private void ConexaoRealTimeRetaguarda_StateChangedBroadCast(Microsoft.AspNet.SignalR.Client.StateChange obj)
         {
             //Converte os Stados para Objetos do IPC
-            Tuple<RetaguardaConnection_State, RetaguardaConnection_State> _ObjConvertidoIPC;
-            _ObjConvertidoIPC = Tuple.Create(WindowsServiceClient.Util.Utilitarios.SignalRStateToCloudSelnerelState(obj.OldState), WindowsServiceClient.Util.Utilitarios.SignalRStateToCloudSelnerelState(obj.NewState));
+            Tuple<RetaguardaConnection_State, RetaguardaConnection_State> _ObjConvertidoIPC = Tuple.Create(WindowsServiceClient.Util.Utilitarios.SignalRStateToCloudSelnerelState(obj.OldState), WindowsServiceClient.Util.Utilitarios.SignalRStateToCloudSelnerelState(obj.NewState));
 
             //Envia Resposta para Clientes.
             base.InvokeInAllClients((callback) => callback.RetaguardaConnection_StateChanged(_ObjConvertidoIPC));
@@ -53,7 +52,6 @@ namespace WindowsServiceClient.IPC_WCF_Service
         public Tuple<bool, string> TestUrl(string Url)
         {
             string _Mensagem = "";
-            var _CloudSelnerelAssemblyInfo = new AssemblyInfoHelper(Assembly.GetEntryAssembly());
             bool _retorno = false;
             Uri _uri;
             try
@@ -103,8 +101,6 @@ namespace WindowsServiceClient.IPC_WCF_Service
                 }
 
                 Tuple<bool, string> _Resultado = Task<Tuple<bool, string>>.Run(async () => { return await HubProxyRegistry.Invoke<Tuple<bool, string>>("GravarIdentificacaoEndpoint", Endpoint, Token, IdentificadorEndpoint); }).Result;
-                
-                HubProxyRegistry = null;
 
                 return _Resultado;
             }
@@ -112,10 +108,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
 
         public RetaguardaConnection_State GetRetaguardaConnection_CurrentState()
         {
-            RetaguardaConnection_State _retorno;
-            _retorno = WindowsServiceClient.Util.Utilitarios.SignalRStateToCloudSelnerelState(ConexaoRealTimeRetaguarda.Instance.StatusConexao_Current); ;
-
-            return _retorno;
+            return WindowsServiceClient.Util.Utilitarios.SignalRStateToCloudSelnerelState(ConexaoRealTimeRetaguarda.Instance.StatusConexao_Current);
         }
     }
 }
